@@ -96,8 +96,8 @@ namespace QuavoVel
             // The login is passed as both arguments of PasswordForKey; the password is then placed
             // in the connection string in plain text.
             string password = configurationManager.PasswordForKey(login, login);
-            string cs = String.Format("Data Source={0};User ID={1};Password={2}", dataSource, login, password);
-            OracleConnection connection = new OracleConnection(cs);
+            string connectionString = String.Format("Data Source={0};User ID={1};Password={2}", dataSource, login, password);
+            OracleConnection connection = new OracleConnection(connectionString);
             OracleTransaction transaction = null;
             try
             {
