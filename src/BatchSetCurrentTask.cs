@@ -123,13 +123,12 @@ namespace QuavoVel
                 // WMI is used because Process has no parent-id property; the recorded proc_id is
                 // the caller that launched this utility, not this short-lived process.
                 var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = " + thisProc.Id.ToString());
-                var moc = searcher.Get();
-                var obj = moc.GetEnumerator();
+                var results = searcher.Get().GetEnumerator();
                 // The MoveNext result is not checked; if the query returns no row, reading Current
                 // throws and the transaction is rolled back.
-                obj.MoveNext();
+                results.MoveNext();
 
-                Process parentProc = Process.GetProcessById(Convert.ToInt32(obj.Current["ParentProcessId"]));
+                Process parentProc = Process.GetProcessById(Convert.ToInt32(results.Current["ParentProcessId"]));
 
                 // Clear is needed because BindByName matches names, and leftover parameters from
                 // the previous statement would not belong to the new SQL.
